@@ -11,7 +11,9 @@ static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
 
         var form = new MainForm();
         var controller = new AppController();
