@@ -8,7 +8,7 @@ public class FileService
     /// Native dialogs expect pairs of display text and pattern, each ending in a NUL, with an extra
     /// NUL ending the list.
     /// </summary>
-    private const string Filter = "ChangeLog Files (*.clog)\0*.clog\0All Files (*.*)\0*.*\0";
+    private const string Filter = "ChangeLog Files (*.chlog)\0*.chlog\0All Files (*.*)\0*.*\0";
 
     [DllImport("comdlg32.dll", SetLastError = true, CharSet = CharSet.Auto)]
     private static extern bool GetSaveFileName(ref FileDialogParams ofn);
@@ -24,7 +24,7 @@ public class FileService
             Filter = Filter,
             File = new string('\0', 260),
             MaxFile = 260,
-            DefExt = "clog",
+            DefExt = "chlog",
             Flags = 0x00000802,
             Title = "Neue Datenbank anlegen"
         };
@@ -61,7 +61,7 @@ public class FileService
             Filter = Filter,
             File = Path.GetFileName(currentPath).PadRight(260, '\0'),
             MaxFile = 260,
-            DefExt = "clog",
+            DefExt = "chlog",
             Flags = 0x00000802,
             Title = "Datenbank sichern"
         };
