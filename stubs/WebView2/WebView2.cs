@@ -13,7 +13,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly TextBox _log = new() { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical };
+        private readonly ListBox _log = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
 
         public WebView2()
         {
@@ -28,7 +28,7 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        internal void Show(string line) => _log.AppendText(line + Environment.NewLine);
+        internal void Show(string line) => _log.Items.Add(line);
     }
 }
 
