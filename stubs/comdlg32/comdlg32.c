@@ -40,19 +40,17 @@ typedef struct {
 } FileDialogParams;
 
 /* Reads one line byte by byte, so that nothing after it is taken from the input. */
-static int read_line(char *line, size_t size)
+static void read_line(char *line, size_t size)
 {
     size_t length = 0;
     char c;
-    ssize_t got;
-    while ((got = read(STDIN_FILENO, &c, 1)) == 1 && c != '\n') {
+    while (read(STDIN_FILENO, &c, 1) == 1 && c != '\n') {
         if (length + 1 < size)
             line[length++] = c;
     }
     if (length > 0 && line[length - 1] == '\r')
         length--;
     line[length] = '\0';
-    return length > 0 || got == 1;
 }
 
 static int exists(const char *path, int folder)
@@ -71,7 +69,8 @@ static int show_dialog(FileDialogParams *ofn)
         fprintf(stderr, ": ");
         fflush(stderr);
 
-        if (!read_line(answer, sizeof answer) || answer[0] == '\0')
+        read_line(answer, sizeof answer);
+        if (answer[0] == '\0')
             return 0;
 
         const char *name = strrchr(answer, '/');
