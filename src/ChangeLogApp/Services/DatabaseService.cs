@@ -67,8 +67,8 @@ public class DatabaseService
         NormalizeEntry(entry);
 
         var existing = Context.Entries
-            .Include(item => item.Items)
-            .FirstOrDefault(item => item.Id == entry.Id);
+            .Include(stored => stored.Items)
+            .FirstOrDefault(stored => stored.Id == entry.Id);
 
         if (existing == null)
         {
@@ -100,8 +100,8 @@ public class DatabaseService
     public void DeleteEntry(int id)
     {
         var entry = Context.Entries
-            .Include(item => item.Items)
-            .FirstOrDefault(item => item.Id == id);
+            .Include(stored => stored.Items)
+            .FirstOrDefault(stored => stored.Id == id);
 
         if (entry == null)
         {
