@@ -202,18 +202,15 @@ namespace ChangeLogApp
             // With no file open, an empty list is sent so the page always receives an entries
             // array.
             var entries  = _currentFilePath != null ? _db.GetAllEntries() : new List<ChangelogEntry>();
-            var recents  = _recentFiles.GetRecentFiles();
 
-            var payload = new
+            SendToJs(new
             {
                 action       = "state",
                 isFileOpen   = _currentFilePath != null,
                 fileName     = _currentFilePath != null ? _fileService.GetFileName(_currentFilePath) : "No file open",
-                recentFiles  = recents,
+                recentFiles  = _recentFiles.GetRecentFiles(),
                 entries      = entries
-            };
-
-            SendToJs(payload);
+            });
         }
 
         private void OpenFile(string? path, bool reportMissing = true)
